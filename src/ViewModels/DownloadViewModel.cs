@@ -304,7 +304,7 @@ namespace Downloader.core.ViewModels
                 return;
             }
             DownloadBase down = new M3U8Download(new DownloadInfo { 
-                VideoName = videoname ?? SpiltUrl(url),
+                VideoName = string.IsNullOrEmpty(videoname) ? SpiltUrl(url) : videoname,
                 RequestUrl = url.Trim(),
                 Header = headerList,
                 SavePath = savepath ?? Directory.GetCurrentDirectory() + "\\tmp\\",

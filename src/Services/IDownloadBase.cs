@@ -1,0 +1,6 @@
+namespace Downloader.core.Services
+{
+    public interface IDownloadBase
+    {
+    }
+}
