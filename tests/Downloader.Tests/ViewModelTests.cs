@@ -83,6 +83,27 @@ namespace Downloader.Tests
         }
 
         [Fact]
+        public void InitListAddsEverySample()
+        {
+            DownloadViewModel downloads = Start().Downloads;
+
+            downloads.InitList();
+
+            Assert.Equal(11, downloads.DownloadServerList.Count);
+            Assert.Null(downloads.ResultString);
+        }
+
+        [Fact]
+        public void DelRemovesWaitingEntry()
+        {
+            DownloadViewModel downloads = Start(new DownloadInfo { RequestUrl = Url }).Downloads;
+
+            downloads.DelDownloadCommand.Execute(downloads.DownloadServerList[0]);
+
+            Assert.Empty(downloads.DownloadServerList);
+        }
+
+        [Fact]
         public void EditChangesEntryOnlyWhenConfirmed()
         {
             Program program = Start(new DownloadInfo { RequestUrl = Url, VideoName = "old", Header = new[] { "A: 1" } });
