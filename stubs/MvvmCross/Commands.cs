@@ -16,12 +16,10 @@ namespace MvvmCross.Commands
 
     public interface IMvxAsyncCommand : IMvxCommand
     {
-        Task ExecuteAsync();
     }
 
     public interface IMvxAsyncCommand<T> : IMvxCommand<T>
     {
-        Task ExecuteAsync(T parameter);
     }
 
     public class MvxCommand : IMvxCommand
@@ -65,12 +63,7 @@ namespace MvvmCross.Commands
 
         public void Execute()
         {
-            ExecuteAsync();
-        }
-
-        public Task ExecuteAsync()
-        {
-            return _execute();
+            _execute();
         }
     }
 
@@ -85,12 +78,7 @@ namespace MvvmCross.Commands
 
         public void Execute(T parameter)
         {
-            ExecuteAsync(parameter);
-        }
-
-        public Task ExecuteAsync(T parameter)
-        {
-            return _execute(parameter);
+            _execute(parameter);
         }
     }
 }
