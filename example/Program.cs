@@ -51,7 +51,7 @@ namespace Downloader.Example
         }
 
         /// <summary>
-        /// Runs until "quit" or the end of input; the view model's finalizer then writes config.json.
+        /// Runs until "quit" or the end of input; the view model then writes config.json.
         /// </summary>
         public static void Main()
         {

@@ -21,12 +21,13 @@ namespace Downloader.core.ViewModels
             DownloadServerList = new MvxObservableCollection<DownloadBase>();
             _navigationService = navigationService;
             configPath = Path.Combine(Directory.GetCurrentDirectory(), "config.json");
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => OperatorJsonData(false);
         }
 
 
 		/// <summary>
-		/// The list is written to config.json only when this object is finalized, so a process that
-		/// ends before finalization keeps none of the changes.
+		/// The list is written to config.json when the process exits and again when this object is
+		/// finalized.
 		/// </summary>
 		~DownloadViewModel()
 		{
