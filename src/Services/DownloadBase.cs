@@ -180,6 +180,7 @@ namespace Downloader.core.Services
             // All threads run DownloadCallBack, which must share the segment work among them; the
             // join makes this call block until all have ended.
             _thread = new Thread[downloadnum];
+            Threadnum = downloadnum;
             for (int i = 0; i < downloadnum; i++)
             {
                 _thread[i] = new Thread(new ThreadStart(DownloadCallBack));

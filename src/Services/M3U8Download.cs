@@ -103,12 +103,6 @@ namespace Downloader.core.Services
             return Path.Combine(SavePath, _deskFileName, index + ".ts");
         }
 
-        protected override void StartDownload(int downloadnum)
-        {
-            Threadnum = downloadnum;
-            base.StartDownload(downloadnum);
-        }
-
         /// <summary>
         /// Each thread takes the next segment until none is left. A segment already saved is only counted, so a
         /// Start after Stop resumes.
