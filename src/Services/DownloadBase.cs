@@ -27,7 +27,7 @@ namespace Downloader.core.Services
 
         protected Thread[] _thread;
 
-        protected string _deskFileName;
+        protected string _destFileName;
 
         protected string RequestUrl;
 
@@ -39,7 +39,7 @@ namespace Downloader.core.Services
 
         protected string SavePath;
 
-        protected string EncrytpKey;
+        protected string EncryptKey;
 
         public int ThreadStatus;
 
@@ -49,7 +49,7 @@ namespace Downloader.core.Services
 
         protected abstract void DownloadCallBack();
 
-        public abstract bool MargeVideoEx(bool IsAutoRun = true);
+        public abstract bool MergeVideoEx(bool IsAutoRun = true);
         public abstract bool CheckSum();
 
         public DownloadInfo Downloadinfo
@@ -59,9 +59,9 @@ namespace Downloader.core.Services
                 SetProperty(ref _downloadInfo, value);
                 // Setting Downloadinfo also refreshes the cached name, folder and key, so value
                 // must not be null.
-                _deskFileName = value.VideoName?.Trim();
+                _destFileName = value.VideoName?.Trim();
                 SavePath = value.SavePath?.Trim();
-                EncrytpKey = value.Key?.Trim();
+                EncryptKey = value.Key?.Trim();
                 // Custom headers replace the HTTP factory, but setting info with no headers keeps
                 // whatever factory was there before.
                 if (value.Header!=null)
@@ -217,7 +217,7 @@ namespace Downloader.core.Services
                 return;
             }
 
-            if (!MargeVideoEx())
+            if (!MergeVideoEx())
             {
                 ShowPlayVisible();
                 return;
@@ -251,7 +251,7 @@ namespace Downloader.core.Services
 			{
 				// The merged file sits in SavePath under the video name plus the extension chosen
 				// by the subclass.
-				var fullPath = Path.Combine(SavePath, _deskFileName + _extension);
+				var fullPath = Path.Combine(SavePath, _destFileName + _extension);
                 if (File.Exists(fullPath))
                 {
                     // Opens Windows Explorer with the file selected; any error here is ignored.
@@ -277,11 +277,11 @@ namespace Downloader.core.Services
         protected virtual bool CreateDir()
         {
             // A null name throws here, as it is not inside the try block.
-            if (_deskFileName.Length <= 0)
+            if (_destFileName.Length <= 0)
                 return false;
             try
             {
-                var dir_path = Path.Combine(SavePath, _deskFileName);
+                var dir_path = Path.Combine(SavePath, _destFileName);
                 if (!Directory.Exists(dir_path))
                 {
                     Directory.CreateDirectory(dir_path);

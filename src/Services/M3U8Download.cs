@@ -64,9 +64,9 @@ namespace Downloader.core.Services
                 string keyLine = lines.FirstOrDefault(l => l.StartsWith("#EXT-X-KEY:"));
                 if (keyLine != null && GetAttribute(keyLine, "METHOD") == "AES-128")
                 {
-                    _key = string.IsNullOrEmpty(EncrytpKey)
+                    _key = string.IsNullOrEmpty(EncryptKey)
                         ? await http.DownloadM3U8TSAsync(new Uri(playlistUri, GetAttribute(keyLine, "URI"))) ?? throw new InvalidDataException("无法获取密钥")
-                        : Crypto.StringToHex(EncrytpKey);
+                        : Crypto.StringToHex(EncryptKey);
                     string iv = GetAttribute(keyLine, "IV");
                     _iv = iv == null ? null : Crypto.StringToHex(iv);
                 }
@@ -74,7 +74,7 @@ namespace Downloader.core.Services
                 SetMediaCount(_segments.Count);
                 if (!CreateDir())
                 {
-                    throw new IOException("无法创建文件夹 " + Path.Combine(SavePath, _deskFileName));
+                    throw new IOException("无法创建文件夹 " + Path.Combine(SavePath, _destFileName));
                 }
             }
             catch (Exception e)
@@ -100,7 +100,7 @@ namespace Downloader.core.Services
 
         private string SegmentPath(int index)
         {
-            return Path.Combine(SavePath, _deskFileName, index + ".ts");
+            return Path.Combine(SavePath, _destFileName, index + ".ts");
         }
 
         /// <summary>
@@ -194,13 +194,13 @@ namespace Downloader.core.Services
         /// <summary>
         /// Joins the saved segments in playlist order; MPEG-TS segments join by plain concatenation.
         /// </summary>
-        public override bool MargeVideoEx(bool IsAutoRun = true)
+        public override bool MergeVideoEx(bool IsAutoRun = true)
         {
             try
             {
-                string[] files = Directory.GetFiles(Path.Combine(SavePath, _deskFileName), "*.ts")
+                string[] files = Directory.GetFiles(Path.Combine(SavePath, _destFileName), "*.ts")
                     .OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f))).ToArray();
-                using (FileStream output = File.Create(Path.Combine(SavePath, _deskFileName + _extension)))
+                using (FileStream output = File.Create(Path.Combine(SavePath, _destFileName + _extension)))
                 {
                     foreach (string file in files)
                     {

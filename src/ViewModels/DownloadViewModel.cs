@@ -106,12 +106,12 @@ namespace Downloader.core.ViewModels
             set { SetProperty(ref _downloadServerList, value); }
         }
 
-        private int _retryNUm = 5;
+        private int _retryNum = 5;
         public int RetryNum
         {
             // 必需的get和set访问器
-            get { return _retryNUm; }
-            set { SetProperty(ref _retryNUm, value); }
+            get { return _retryNum; }
+            set { SetProperty(ref _retryNum, value); }
         }
 
         private string _resultString;
@@ -141,7 +141,7 @@ namespace Downloader.core.ViewModels
 
         public IMvxCommand<DownloadBase> DelDownloadCommand
         {
-            get { return new MvxCommand<DownloadBase>(down => { DelToList(down); }); }
+            get { return new MvxCommand<DownloadBase>(down => { DelFromList(down); }); }
         }
 
         public IMvxCommand<DownloadBase> StopDownloadCommand
@@ -168,7 +168,7 @@ namespace Downloader.core.ViewModels
             // keeps a merge from running while segment threads still write files.
             if(downloader!=null && downloader.ThreadStatus >= (int)DownloadThreadStatus.enDownloadPause)
             {
-                downloader?.MargeVideoEx(false);
+                downloader?.MergeVideoEx(false);
             }
             else
             {
@@ -230,7 +230,7 @@ namespace Downloader.core.ViewModels
             }
         }
 
-        public void DelToList(DownloadBase downloader)
+        public void DelFromList(DownloadBase downloader)
         {
             // Removal is allowed only when the status value is above enDownloadStarted; otherwise
             // the call does nothing and logs nothing.
@@ -278,7 +278,7 @@ namespace Downloader.core.ViewModels
             return true;
         }
 
-        private string SpiltUrl(string url)
+        private string SplitUrl(string url)
         {
             Uri uri = new Uri(url);
             // A URL with only one path segment leaves nothing before the last one, so Last throws.
@@ -305,7 +305,7 @@ namespace Downloader.core.ViewModels
                 return;
             }
             DownloadBase down = new M3U8Download(new DownloadInfo { 
-                VideoName = string.IsNullOrEmpty(videoname) ? SpiltUrl(url) : videoname,
+                VideoName = string.IsNullOrEmpty(videoname) ? SplitUrl(url) : videoname,
                 RequestUrl = url.Trim(),
                 Header = headerList,
                 SavePath = savepath ?? Directory.GetCurrentDirectory() + "\\tmp\\",
