@@ -133,7 +133,7 @@ namespace Downloader.core.Services
             {
 				if (!TextblockVisible)
                     TextblockVisible = true;
-                Status=(str);
+                Status=str;
             };
 
 			ProgressSum = () =>
@@ -197,8 +197,7 @@ namespace Downloader.core.Services
             ThreadStatus = (int)DownloadThreadStatus.enDownloadWait;
             retryCount = RetryNum;
             //先获取下载的信息才能进入下边的步骤
-            bool result = GetDownloadInfo(RequestUrl).Result;
-            if (!result)
+            if (!GetDownloadInfo(RequestUrl).Result)
             {
                 return;
             }

@@ -168,7 +168,7 @@ namespace Downloader.core.ViewModels
             // keeps a merge from running while segment threads still write files.
             if(downloader!=null && downloader.ThreadStatus >= (int)DownloadThreadStatus.enDownloadPause)
             {
-                downloader?.MergeVideoEx(false);
+                downloader.MergeVideoEx(false);
             }
             else
             {
@@ -187,7 +187,7 @@ namespace Downloader.core.ViewModels
             // or finished entry does nothing.
             if (downloader != null && downloader.ThreadStatus == (int)DownloadThreadStatus.enDownloadWait
                 || (downloader != null && downloader.ThreadStatus == (int)DownloadThreadStatus.enDownloadPause))
-                downloader?.Start(ThreadNum, RetryNum);
+                downloader.Start(ThreadNum, RetryNum);
         }
 
         public void StopDownload(DownloadBase downloader)
@@ -196,7 +196,7 @@ namespace Downloader.core.ViewModels
             // the UI responsive; an entry already paused is skipped.
             if (downloader.ThreadStatus != (int)DownloadThreadStatus.enDownloadPause)
                 Task.Factory.StartNew(() => {
-                    downloader?.Stop();
+                    downloader.Stop();
                 });
         }
 
@@ -261,7 +261,7 @@ namespace Downloader.core.ViewModels
 
             // The last path segment must end in "m3u8"; the query string is not part of Segments,
             // so "a/index.m3u8?t=1" passes.
-            if (!uri.Segments.Take(uri.Segments.Length).Last().EndsWith("m3u8"))
+            if (!uri.Segments.Last().EndsWith("m3u8"))
             {
                 Printlog("不是正确的m3u8地址");
                 return false;
@@ -281,7 +281,7 @@ namespace Downloader.core.ViewModels
         private string SplitUrl(string url)
         {
             Uri uri = new Uri(url);
-            // A URL with only one path segment leaves nothing before the last one, so Last throws.
+            // A URL with only one path segment has only the root "/" before it, so the name is empty.
             return uri.Segments.Take(uri.Segments.Length-1).Last().Trim('/');
         }
         public void AddToList()
@@ -312,7 +312,6 @@ namespace Downloader.core.ViewModels
                 Key = key
             });
             _downloadServerList.Add(down);
-            return;
         }
 
         public void InitList()
